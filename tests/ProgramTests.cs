@@ -34,12 +34,11 @@ public class ProgramTests : IDisposable
         return Run(Path.Combine(dir, "LauncherUpdater.dll"), args);
     }
 
-    private string Write(string name, string content)
+    private void Write(string name, string content)
     {
         var path = Path.Combine(dir, name);
         File.WriteAllText(path, content);
         File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
-        return path;
     }
 
     private string Read(string name) => File.ReadAllText(Path.Combine(dir, name));
