@@ -71,11 +71,13 @@ public class ProgramTests : IDisposable
     [Fact]
     public void UpdaterEndsLauncherSwapsFilesAndStartsNewOne()
     {
-        using var parent = Process.Start("sleep", "60");
+        // The launcher's parent reaps it only after two seconds, so it lingers after the kill.
+        using var parent = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 60 & echo $!; exec sleep 2\"") { RedirectStandardOutput = true });
+        var launcherId = parent.StandardOutput.ReadLine();
         Write("launcher", OldLauncher);
         Write("new", NewLauncher);
-        Update(parent.Id.ToString(), "launcher", "new");
-        Assert.True(parent.WaitForExit(10000));
+        Update(launcherId, "launcher", "new");
+        Assert.False(Directory.Exists("/proc/" + launcherId));
         Assert.Equal(NewLauncher, Read("launcher"));
         Assert.Equal(OldLauncher, Read("LauncherBackup.exe"));
         Assert.False(File.Exists(Path.Combine(dir, "new")));

@@ -26,7 +26,10 @@ namespace LauncherUpdater
                 // GetProcessById throws ArgumentException when no process has this id, such as
                 // when the launcher has already exited, so that case is ignored and the update
                 // goes on.
-                Process.GetProcessById(processId)?.Kill();
+                var launcher = Process.GetProcessById(processId);
+                launcher?.Kill();
+                // Kill does not wait for the launcher to end, and its file may be locked until it has.
+                launcher?.WaitForExit();
             }
             catch (ArgumentException)
             {
